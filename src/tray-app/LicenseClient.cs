@@ -116,6 +116,10 @@ namespace SelraRix.FloatTray
         public const int HOTKEY_ID = 0xA1B0;
         public const int MOD_CONTROL = 0x2;
         public const int MOD_SHIFT = 0x4;
+        public const int GWL_EXSTYLE = -20;
+        public const int WS_EX_NOACTIVATE = 0x08000000;
+        public const int WS_EX_TOOLWINDOW = 0x80;
+        public const int VK_SPACE = 0x20;
 
         [DllImport("user32.dll", SetLastError = true)]
         public static extern bool AddClipboardFormatListener(IntPtr hwnd);
