@@ -13,7 +13,7 @@ namespace SelraRix.FloatTray
 {
     internal static class LicenseClient
     {
-        internal const string Api = "https://selrarix.example/api/desktop/";
+        internal static readonly string Api = Environment.GetEnvironmentVariable("FLOATTRAY_LICENSE_API") ?? "https://selrarix.example/api/desktop/";
         internal const string EnvironmentName = "live";
         internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(25) };
