@@ -224,6 +224,7 @@ sealed class TrayWindow : Window {
     }
     public void ResetPosition() {
         manuallyMoved = false;
+        // OnStartup's hidden first Show has laid the window out; UpdateLayout measures later Renders, so ActualHeight is current.
         UpdateLayout();
         var work = SystemParameters.WorkArea;
         Left = Math.Max(work.Left + 8, work.Right - Width - 17);
