@@ -73,11 +73,11 @@ sealed class TrayWindow : Window {
         var footer = new DockPanel { LastChildFill = false, Margin = new Thickness(2, 10, 2, 0) }; stack.Children.Add(footer);
         footer.Children.Add(Label("DRAG TO SHARE  ·  CLICK TO COPY  ·  HOVER TO PREVIEW", 10, "#8796B5", FontWeights.SemiBold));
         itemCount = Label("0 items", 10, "#9AA6C4", FontWeights.Normal); DockPanel.SetDock(itemCount, Dock.Right); footer.Children.Add(itemCount);
-        MouseEnter += (param0, param1) => { hovered = true; hideTimer.Stop(); };
-        MouseLeave += (param0, param1) => { hovered = false; RestartHideCountdown(); };
+        MouseEnter += (_, _) => { hovered = true; hideTimer.Stop(); };
+        MouseLeave += (_, _) => { hovered = false; RestartHideCountdown(); };
         hideTimer = new DispatcherTimer();
-        hideTimer.Tick += (param0, param1) => { hideTimer.Stop(); if (!hovered) Hide(); else RestartHideCountdown(); };
-        LocationChanged += (param0, param1) => { if (IsVisible && IsLoaded && Mouse.LeftButton == MouseButtonState.Pressed) manuallyMoved = true; };
+        hideTimer.Tick += (_, _) => { hideTimer.Stop(); if (!hovered) Hide(); else RestartHideCountdown(); };
+        LocationChanged += (_, _) => { if (IsVisible && IsLoaded && Mouse.LeftButton == MouseButtonState.Pressed) manuallyMoved = true; };
         Render();
     }
 
@@ -88,7 +88,7 @@ sealed class TrayWindow : Window {
 
     static Button SmallButton(string text, string tooltip, Action click) {
         var button = new Button { Content = text, Width = 28, Height = 26, Margin = new Thickness(3, 0, 0, 0), FontSize = 18, Padding = new Thickness(0), Foreground = Brush("#C5CEE2"), Background = Brush("#29334D"), BorderThickness = new Thickness(0), ToolTip = tooltip, Cursor = Cursors.Hand };
-        button.Click += (param0, param1) => click(); return button;
+        button.Click += (_, _) => click(); return button;
     }
 
     public void Display(IEnumerable<CaptureEntry> allEntries) { visible.Clear(); visible.AddRange(allEntries); Render(); ShowTray(); }
@@ -150,7 +150,7 @@ sealed class TrayWindow : Window {
             } catch (Exception ex) { AppPaths.Log(ex); }
             RestartHideCountdown();
         };
-        card.PreviewMouseLeftButtonUp += (param0, param1) => { if (!dragStarted) CopyEntry(entry); };
+        card.PreviewMouseLeftButtonUp += (_, _) => { if (!dragStarted) CopyEntry(entry); };
 
         var menu = new ContextMenu();
         AddEntryAction(menu, entry.Pinned ? "Unpin" : "Pin preview", () => { entry.Pinned = !entry.Pinned; app.UpdateEntry(entry); });
@@ -191,7 +191,7 @@ sealed class TrayWindow : Window {
     }
     static void AddEntryAction(ContextMenu menu, string title, Action callback) {
         MenuItem item = new MenuItem { Header = title };
-        item.Click += (param0, param1) => callback();
+        item.Click += (_, _) => callback();
         menu.Items.Add(item);
     }
 
