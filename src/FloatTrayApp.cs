@@ -550,17 +550,15 @@ namespace SelraRix.FloatTray
             var hideMenu = new WinForms.ToolStripMenuItem("Auto-hide");
             foreach (int seconds in new int[] { 10, 30, 60, 120, 0 })
             {
-                int choice = seconds;
                 string label = seconds == 0 ? "Never" : seconds < 60 ? seconds + " seconds" : seconds / 60 + (seconds == 60 ? " minute" : " minutes");
-                AddToggle(hideMenu.DropDownItems, label, Settings.AutoHideSeconds == choice, delegate(bool unused) { Settings.AutoHideSeconds = choice; Settings.Save(); Window.RestartHideCountdown(); });
+                AddToggle(hideMenu.DropDownItems, label, Settings.AutoHideSeconds == seconds, delegate(bool unused) { Settings.AutoHideSeconds = seconds; Settings.Save(); Window.RestartHideCountdown(); });
             }
             context.Items.Add(hideMenu);
 
             var countMenu = new WinForms.ToolStripMenuItem("Number of previews");
             foreach (int count in new int[] { 3, 4, 5 })
             {
-                int choice = count;
-                AddToggle(countMenu.DropDownItems, choice.ToString(), Settings.MaxCards == choice, delegate(bool unused) { Settings.MaxCards = choice; Settings.Save(); Window.Render(); });
+                AddToggle(countMenu.DropDownItems, count.ToString(), Settings.MaxCards == count, delegate(bool unused) { Settings.MaxCards = count; Settings.Save(); Window.Render(); });
             }
             context.Items.Add(countMenu);
             AddToggle(context.Items, "Enable Ctrl+Shift+Space shortcut", Settings.EnableHotkey, delegate(bool value) { Settings.EnableHotkey = value; Settings.Save(); UpdateHotkey(); });
