@@ -486,10 +486,10 @@ namespace SelraRix.FloatTray
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.Clear(System.Drawing.Color.Transparent);
-            using (System.IO.Stream source = BrandAssets.OpenIconStream())
+            using (Stream stream = BrandAssets.OpenIconStream())
             {
-                if (source == null) throw new InvalidOperationException("The embedded FloatTray icon is missing.");
-                using (System.Drawing.Image artwork = System.Drawing.Image.FromStream(source))
+                if (stream == null) throw new InvalidOperationException("The embedded FloatTray icon is missing.");
+                using (System.Drawing.Image artwork = System.Drawing.Image.FromStream(stream))
                     g.DrawImage(artwork, new System.Drawing.Rectangle(0, 0, 48, 48));
             }
             using (var mask = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(22, 27, 45)))
