@@ -223,12 +223,13 @@ sealed class TrayWindow : Window {
         Show(); Topmost = true; RestartHideCountdown();
     }
     public void ResetPosition() {
-        manuallyMoved = false;
         // OnStartup's hidden first Show has laid the window out; UpdateLayout measures later Renders, so ActualHeight is current.
         UpdateLayout();
         var work = SystemParameters.WorkArea;
         Left = Math.Max(work.Left + 8, work.Right - Width - 17);
         Top = Math.Max(work.Top + 8, work.Bottom - ActualHeight - 18);
+        // Cleared after the move: a header double-click holds the button down, so LocationChanged takes this move for a drag.
+        manuallyMoved = false;
     }
     public void RestartHideCountdown() {
         hideTimer.Stop();
